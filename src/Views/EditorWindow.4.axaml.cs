@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace RefDrop.Views
+{
+    public partial class EditorWindow : Window
+    {
+    }
+}
