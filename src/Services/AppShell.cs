@@ -399,8 +399,8 @@ public sealed class AppShell
                 port,
                 AppVersion,
                 onIngest: OnExtensionIngest,
-                saveFolder: () => Settings.Current.Save.Folder,
-                openFolder: () => Dispatcher.UIThread.Post(() => OpenCapturesFolder()));
+                saveFolderProvider: () => Settings.Current.Save.Folder,
+                openFolderHandler: () => Dispatcher.UIThread.Post(() => OpenCapturesFolder()));
             _extServer.Start();
         }
         catch (Exception ex)

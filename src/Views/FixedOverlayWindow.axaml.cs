@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using RefDrop.Services;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace RefDrop.Views
 {

@@ -40,7 +40,7 @@ public partial class HistoryWindow : Window
         // Ctrl + K → focus search.
         if (e.Key == Key.K && (e.KeyModifiers & KeyModifiers.Control) != 0)
         {
-            FindControl<TextBox>("SearchBox")?.Focus();
+            this.FindControl<TextBox>("SearchBox")?.Focus();
             e.Handled = true;
             return;
         }

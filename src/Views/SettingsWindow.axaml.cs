@@ -540,4 +540,40 @@ public partial class SettingsWindow : Window
             Toaster.Error(LocalizationService.Get("Toast.Settings.ExportFailed.Title"), ex.Message);
         }
     }
+    private async void OnImportSettings(object? sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var picker = StorageProvider;
+            if (picker is null) return;
+            var files = await picker.OpenFilePickerAsync(new FilePickerOpenOptions
+            {
+                Title = LocalizationService.Get("Settings.Advanced.ImportDialogTitle"),
+                AllowMultiple = false,
+                FileTypeFilter = new[]
+                {
+                    new FilePickerFileType("JSON") { Patterns = new[] { "*.json" } },
+                },
+            });
+            if (files.Count == 0) return;
+            var path = files[0].TryGetLocalPath();
+            if (string.IsNullOrWhiteSpace(path)) return;
+
+            // ImportFrom leaves the settings untouched when the file is not a settings export.
+            if (_vm.ImportFrom(path))
+            {
+                ApplyToHotkeyService();
+                Toaster.Success(LocalizationService.Get("Toast.Settings.Imported.Title"), path);
+            }
+            else
+            {
+                Toaster.Error(LocalizationService.Get("Toast.Settings.ImportFailed.Title"), path);
+            }
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"[settings] import failed: {ex.Message}");
+            Toaster.Error(LocalizationService.Get("Toast.Settings.ImportFailed.Title"), ex.Message);
+        }
+    }
 }
