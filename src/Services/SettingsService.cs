@@ -14,6 +14,8 @@ public sealed class SettingsService
     {
         WriteIndented = true,
         PropertyNameCaseInsensitive = true,
+        // Keeps "Ctrl+Shift+S" and non-ASCII folder names readable in the file.
+        Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
     };
 
     private readonly string _path;

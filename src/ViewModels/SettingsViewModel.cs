@@ -165,7 +165,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// Called after any wholesale settings replacement; rows follow the dictionary's enumeration
     /// order, and SetHotkey alone keeps rows in sync for single edits.
     /// </summary>
-    private void RebuildHotkeyRows()
+    public void RebuildHotkeyRows()
     {
         Hotkeys.Clear();
         foreach (var (id, accel) in _service.Current.Hotkeys.Bindings)

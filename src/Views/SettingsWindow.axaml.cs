@@ -90,6 +90,9 @@ public partial class SettingsWindow : Window
         // every later settings change would still reach this closed window and keep it reachable
         // from the service.
         Closed += (_, _) => _settings.Changed -= OnSettingsChanged;
+        // Hotkey row labels are resolved when the rows are built, so a language switch rebuilds them.
+        LocalizationService.LanguageChanged += _vm.RebuildHotkeyRows;
+        Closed += (_, _) => LocalizationService.LanguageChanged -= _vm.RebuildHotkeyRows;
     }
 
     private static SettingsService GetServiceFromShell()
