@@ -40,10 +40,16 @@ public sealed class StepRecorderService : IDisposable
         using var ready = new ManualResetEventSlim();
         _hookThread = new Thread(() =>
         {
-            _proc = HookCallback;
-            var hook = SetWindowsHookEx(WH_MOUSE_LL, _proc, GetModuleHandle(null), 0);
-            _hookThreadId = GetCurrentThreadId();
-            if (hook == 0) failure = new InvalidOperationException($"SetWindowsHookEx failed ({Marshal.GetLastWin32Error()}).");
+            nint hook = 0;
+            try
+            {
+                _proc = HookCallback;
+                hook = SetWindowsHookEx(WH_MOUSE_LL, _proc, GetModuleHandle(null), 0);
+                _hookThreadId = GetCurrentThreadId();
+                if (hook == 0) failure = new InvalidOperationException($"SetWindowsHookEx failed ({Marshal.GetLastWin32Error()}).");
+            }
+            // Reported to Start's caller; an exception escaping this thread would end the process.
+            catch (Exception ex) { failure = ex; }
             ready.Set();
             if (hook == 0) return;
             // A low-level hook is called through this thread's message loop.
