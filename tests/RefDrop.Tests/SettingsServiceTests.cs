@@ -3,14 +3,9 @@ using RefDrop.Services;
 
 namespace RefDrop.Tests;
 
-public class SettingsServiceTests : IDisposable
+public class SettingsServiceTests : RestoresSettingsFile
 {
-    private static string SettingsFile => Path.Combine(TestEnvironment.ConfigDir, "settings.json");
-
-    // The shared App may start after these tests, so it must find the file it was given.
-    private readonly string _original = File.ReadAllText(SettingsFile);
-
-    public void Dispose() => File.WriteAllText(SettingsFile, _original);
+    private static string SettingsFile => TestEnvironment.SettingsFile;
 
     [Fact]
     public void A_broken_file_starts_on_defaults()

@@ -13,13 +13,9 @@ using RefDrop.Views;
 
 namespace RefDrop.Tests;
 
-public class SettingsWindowTests : IDisposable
+public class SettingsWindowTests : RestoresSettingsFile
 {
-    private static string SettingsFile => Path.Combine(TestEnvironment.ConfigDir, "settings.json");
-    private readonly string _original = File.ReadAllText(SettingsFile);
     private readonly string _dir = Directory.CreateTempSubdirectory("refdrop-settings").FullName;
-
-    public void Dispose() => File.WriteAllText(SettingsFile, _original);
 
     [Fact]
     public void Export_then_import_restores_the_settings_and_rebuilds_the_hotkey_rows()

@@ -23,6 +23,7 @@ public static class TestEnvironment
 {
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "refdrop-tests-" + Environment.ProcessId);
     public static string ConfigDir => Path.Combine(Root, "config", "RefDrop");
+    public static string SettingsFile => Path.Combine(ConfigDir, "settings.json");
 
     [ModuleInitializer]
     internal static void Init()
@@ -35,7 +36,7 @@ public static class TestEnvironment
         // First run, on a port of its own so a RefDrop the developer runs is not disturbed.
         Directory.CreateDirectory(ConfigDir);
         var settings = new Settings() with { Advanced = new AdvancedSettings { ServerPort = ServerPort } };
-        File.WriteAllText(Path.Combine(ConfigDir, "settings.json"), JsonSerializer.Serialize(settings));
+        File.WriteAllText(SettingsFile, JsonSerializer.Serialize(settings));
     }
 
     public const int ServerPort = 39641;
@@ -52,4 +53,15 @@ public static class TestEnvironment
             .SetValue(builder, new ClassicDesktopStyleApplicationLifetime());
         return builder;
     }
+}
+
+/// <summary>
+/// For tests that write the settings file: the shared App may start after them, so it must find
+/// the file it was given.
+/// </summary>
+public abstract class RestoresSettingsFile : IDisposable
+{
+    private readonly string _original = File.ReadAllText(TestEnvironment.SettingsFile);
+
+    public void Dispose() => File.WriteAllText(TestEnvironment.SettingsFile, _original);
 }
