@@ -1,5 +1,8 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using RefDrop.Services;
 using RefDrop.ViewModels;
 using RefDrop.Views;
@@ -94,6 +97,23 @@ public class OutputAndHistoryTests
         var editor = RunningApp.Lifetime.Windows.OfType<EditorWindow>().Last();
         Assert.Equal(30, editor.FindControl<Grid>("CanvasHost")!.Width);
         editor.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Hovering_a_history_card_shows_its_chips()
+    {
+        HistoryStore.Instance.Clear();
+        HistoryStore.Instance.Insert(Entry("hover", "region"));
+        var window = new HistoryWindow();
+        window.Show();
+        Border Chips() => window.GetVisualDescendants().OfType<Border>().First(b => b.Classes.Contains("chips"));
+        Assert.True(await RunningApp.Until(() => window.GetVisualDescendants().OfType<Border>().Any(b => b.Classes.Contains("chips"))));
+        Assert.Equal(0, Chips().Opacity);
+        var card = Chips().GetVisualAncestors().OfType<Border>().First(b => b.Classes.Contains("card"));
+        window.MouseMove(card.TranslatePoint(new Avalonia.Point(5, 5), window)!.Value);
+        Assert.True(await RunningApp.Until(() => Chips().Opacity == 1));
+        window.Close();
+        HistoryStore.Instance.Clear();
     }
 
     [AvaloniaFact]
