@@ -911,20 +911,21 @@ public sealed class AppShell
     [System.Runtime.Versioning.SupportedOSPlatform("windows6.1")]
     private void DoWindowPicker()
     {
-        // The picker does not hide our windows first. Capture uses the picked window's bounds in
-        // screen coordinates.
+        // Once a window is picked, our windows are hidden (and the picker closes) before the grab.
+        // Capture uses the picked window's bounds in screen coordinates.
         var picker = new PickerWindow();
-        picker.Picked += win =>
+        picker.Picked += win => HideThenCapture(() =>
         {
             try
             {
                 var r = win.Bounds;
                 using var bmp = CaptureService.CaptureRegion(r.X, r.Y, r.Width, r.Height);
+                RestoreOwnWindowsAfterCapture();
                 var png = CaptureService.ToPng(bmp);
                 RouteOutput(png, CommitOutput.Default, new Rectangle(r.X, r.Y, r.Width, r.Height), "window");
             }
-            catch (Exception ex) { Toaster.Error(LocalizationService.Get("Toast.Capture.Window.Failed"), ex.Message); }
-        };
+            catch (Exception ex) { RestoreOwnWindowsAfterCapture(); Toaster.Error(LocalizationService.Get("Toast.Capture.Window.Failed"), ex.Message); }
+        });
         picker.Show();
     }
 
