@@ -106,12 +106,12 @@ public class OutputAndHistoryTests
         HistoryStore.Instance.Insert(Entry("hover", "region"));
         var window = new HistoryWindow();
         window.Show();
-        Border Chips() => window.GetVisualDescendants().OfType<Border>().First(b => b.Classes.Contains("chips"));
-        Assert.True(await RunningApp.Until(() => window.GetVisualDescendants().OfType<Border>().Any(b => b.Classes.Contains("chips"))));
-        Assert.Equal(0, Chips().Opacity);
-        var card = Chips().GetVisualAncestors().OfType<Border>().First(b => b.Classes.Contains("card"));
+        Border? Chips() => window.GetVisualDescendants().OfType<Border>().FirstOrDefault(b => b.Classes.Contains("chips"));
+        Assert.True(await RunningApp.Until(() => Chips() is not null));
+        Assert.Equal(0, Chips()!.Opacity);
+        var card = Chips()!.GetVisualAncestors().OfType<Border>().First(b => b.Classes.Contains("card"));
         window.MouseMove(card.TranslatePoint(new Avalonia.Point(5, 5), window)!.Value);
-        Assert.True(await RunningApp.Until(() => Chips().Opacity == 1));
+        Assert.True(await RunningApp.Until(() => Chips()!.Opacity == 1));
         window.Close();
         HistoryStore.Instance.Clear();
     }
