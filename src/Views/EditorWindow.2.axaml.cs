@@ -131,10 +131,11 @@ public partial class EditorWindow : Window
     private void CancelTextEditor()
     {
         if (_textEditor is null) return;
-        _shapeLayer.Children.Remove(_textEditor);
-        // Cleared after removal so a LostFocus raised while the box leaves the tree finds no
+        var box = _textEditor;
+        // Cleared before removal so a LostFocus raised while the box leaves the tree finds no
         // editor and commits nothing.
         _textEditor = null;
+        _shapeLayer.Children.Remove(box);
         RedrawShapes();
     }
 

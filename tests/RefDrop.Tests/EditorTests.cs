@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Media;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using RefDrop.Editor;
 using RefDrop.Models;
@@ -100,5 +101,24 @@ public class EditorTests
         Assert.True(stroke.Blue > 200 && stroke.Red < 150, $"edge pixel {stroke}");
         Assert.Equal(SKColors.White, image.GetPixel(60, 40));   // inside stays clear
         Assert.Equal(SKColors.White, image.GetPixel(6, 6));     // the click drew nothing
+    }
+
+    [AvaloniaFact]
+    public void Escape_discards_the_text_being_typed()
+    {
+        var editor = new EditorWindow(TestImages.Png(120, 80, SKColors.White), null);
+        editor.Show();
+        editor.KeyPress(Key.T, RawInputModifiers.None, PhysicalKey.T, "t");
+        var layer = editor.FindControl<Canvas>("ShapeLayer")!;
+        var at = layer.TranslatePoint(new Point(20, 20), editor)!.Value;
+        editor.MouseDown(at, MouseButton.Left);
+        editor.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        editor.KeyTextInput("Hello");
+        editor.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+
+        Assert.Empty(((EditorViewModel)editor.DataContext!).Shapes);
+        Assert.Empty(layer.Children);
+        editor.Close();
     }
 }
