@@ -124,11 +124,11 @@ public partial class CaptureFloaterWindow : Window
             // Position once the window has been measured.
             Dispatcher.UIThread.Post(() =>
             {
-                // The card's measured size is rounded up to whole pixels for the screen position;
-                // if layout hasn't produced a size yet, 232x168 is used, which is the 216-wide
-                // card plus a margin.
-                var w = (int)Math.Ceiling(_card.Bounds.Width);
-                var h = (int)Math.Ceiling(_card.Bounds.Height);
+                // The card's measured size is scaled to pixels by the screen's scaling and rounded
+                // up to whole pixels for the screen position; if layout hasn't produced a size yet,
+                // 232x168 is used, which is the 216-wide card plus a margin.
+                var w = (int)Math.Ceiling(_card.Bounds.Width * screen.Scaling);
+                var h = (int)Math.Ceiling(_card.Bounds.Height * screen.Scaling);
                 if (w <= 0 || h <= 0) { w = 232; h = 168; }
                 // With a working area whose right edge is 1920 and bottom edge is 1040, and a
                 // 232x168 card, the window is placed at (1672, 856).

@@ -69,10 +69,11 @@ public partial class ToastWindow : Window
             // Defer one frame so the card has its real bounds.
             Dispatcher.UIThread.Post(() =>
             {
-                // Bounds are in fractional units, so rounding up keeps a 239.4-wide card from
+                // Bounds are in device-independent units while the work area is in pixels, so the
+                // size is scaled by the screen's scaling; rounding up keeps a 239.4-wide card from
                 // sitting one pixel past the 16 px gutter.
-                int w = (int)Math.Ceiling(_card.Bounds.Width);
-                int h = (int)Math.Ceiling(_card.Bounds.Height);
+                int w = (int)Math.Ceiling(_card.Bounds.Width * screen.Scaling);
+                int h = (int)Math.Ceiling(_card.Bounds.Height * screen.Scaling);
                 // If layout has not produced a size yet, use a 280x56 guess so the window still
                 // lands near the corner.
                 if (w <= 0 || h <= 0) { w = 280; h = 56; }
