@@ -1067,18 +1067,24 @@ public sealed class AppShell
                     var queuedSavedPath = savedPath;
                     _ = Task.Run(() =>
                     {
-                        var ok = OutputService.TryPasteToPureRef(queued);
-                        // Quiet browser ingests skip both the success toast and the fallback
-                        // below.
-                        if (quietSuccess) return;
-                        if (ok)
-                            Toaster.Success(LocalizationService.Get("Toast.Capture.SentToPureRefSaved.Title"), $"{dims} · {Path.GetFileName(queuedSavedPath)}");
-                        else
+                        // The task is discarded, so a failed paste or clipboard copy is reported
+                        // here rather than lost.
+                        try
                         {
-                            if (s.Capture.AutoClipboard)
-                                OutputService.CopyToClipboard(queued);
-                            Toaster.ShowCapture(queued, queuedSavedPath);
+                            var ok = OutputService.TryPasteToPureRef(queued);
+                            // Quiet browser ingests skip both the success toast and the fallback
+                            // below.
+                            if (quietSuccess) return;
+                            if (ok)
+                                Toaster.Success(LocalizationService.Get("Toast.Capture.SentToPureRefSaved.Title"), $"{dims} · {Path.GetFileName(queuedSavedPath)}");
+                            else
+                            {
+                                if (s.Capture.AutoClipboard)
+                                    OutputService.CopyToClipboard(queued);
+                                Toaster.ShowCapture(queued, queuedSavedPath);
+                            }
                         }
+                        catch (Exception ex) { Toaster.Error(LocalizationService.Get("Toast.Floater.PureRef.Failed"), ex.Message); }
                     });
                 }
                 else if (!quietSuccess)
@@ -1125,16 +1131,22 @@ public sealed class AppShell
     [System.Runtime.Versioning.SupportedOSPlatform("windows6.1")]
     private static bool SendToPureRefOrFallback(byte[] pngBytes, string dims, bool announce = true)
     {
-        if (OutputService.TryPasteToPureRef(pngBytes))
+        // Callers run this from a discarded task or a posted callback, so a clipboard failure is
+        // reported here as a toast instead of being lost.
+        try
         {
-            if (announce)
-                Toaster.Success(LocalizationService.Get("Toast.Capture.SentToPureRef.Title"), dims);
-            return true;
+            if (OutputService.TryPasteToPureRef(pngBytes))
+            {
+                if (announce)
+                    Toaster.Success(LocalizationService.Get("Toast.Capture.SentToPureRef.Title"), dims);
+                return true;
+            }
+            // When the paste fails, the image always goes to the clipboard and a warning is always
+            // shown, even when announce is false.
+            OutputService.CopyToClipboard(pngBytes);
+            Toaster.Warning(LocalizationService.Get("Toast.Capture.PureRefMissing.Title"), LocalizationService.Get("Toast.Capture.PureRefMissing.Body"));
         }
-        // When the paste fails, the image always goes to the clipboard and a warning is always
-        // shown, even when announce is false.
-        OutputService.CopyToClipboard(pngBytes);
-        Toaster.Warning(LocalizationService.Get("Toast.Capture.PureRefMissing.Title"), LocalizationService.Get("Toast.Capture.PureRefMissing.Body"));
+        catch (Exception ex) { Toaster.Error(LocalizationService.Get("Toast.Floater.PureRef.Failed"), ex.Message); }
         return false;
     }
 
