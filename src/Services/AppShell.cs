@@ -20,6 +20,7 @@ public sealed class AppShell
     private TrayIconHost? _tray;
     private Win32HotkeyService? _hotkeys;
     private ExtensionServer? _extServer;
+    private int _extServerPort;              // the port the server was last asked for, even if it failed
     private SettingsWindow? _settingsWindow;
     private string? _lastAction;             // for RepeatLast
     private bool _quitting;
@@ -94,13 +95,12 @@ public sealed class AppShell
         // Restart the extension server in-place if the user changes the port in Settings.
         Settings.Changed += next =>
         {
-            var current = _extServer;
             // Settings.Changed fires on every settings update, so restart only when the port
-            // actually differs from the one the running server asked for. When the server failed
-            // to start, the field is null and nothing restarts here.
-            if (current is not null && current.RequestedPort != next.Advanced.ServerPort)
+            // actually differs from the one the server was last asked for. That port is kept when
+            // the server failed to start or a restart is still under way, so those restart too.
+            if (_extServerPort != next.Advanced.ServerPort)
             {
-                AppLog.Info("server port changed, restarting", $"{current.RequestedPort} → {next.Advanced.ServerPort}");
+                AppLog.Info("server port changed, restarting", $"{_extServerPort} → {next.Advanced.ServerPort}");
                 _ = RestartExtensionServerAsync(next.Advanced.ServerPort);
             }
         };
@@ -393,6 +393,7 @@ public sealed class AppShell
 
     private void StartExtensionServer(int port)
     {
+        _extServerPort = port;
         try
         {
             _extServer = new ExtensionServer(
@@ -417,13 +418,16 @@ public sealed class AppShell
         var oldServer = _extServer;
         // Clear the field before awaiting the dispose. Until the new server starts, the
         // port-change handler and Quit see no server and will not dispose the old one a second
-        // time.
+        // time. The port is recorded first, so a change made during the wait restarts again.
+        _extServerPort = port;
         _extServer = null;
         if (oldServer is not null)
         {
             try { await oldServer.DisposeAsync(); }
             catch { }
         }
+        // A change made during the wait has already started its own server on the newer port.
+        if (_extServerPort != port) return;
         StartExtensionServer(port);
     }
 

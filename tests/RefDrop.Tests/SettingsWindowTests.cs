@@ -140,6 +140,11 @@ public class SettingsWindowTests : RestoresSettingsFile
             vm.ServerPort = TestEnvironment.ServerPort + 1;
             Assert.True(await RunningApp.Until(() => Ping(http, TestEnvironment.ServerPort + 1) == TestEnvironment.ServerPort + 1));
             Assert.Null(Ping(http, TestEnvironment.ServerPort));
+
+            // A change made while the previous restart is still stopping the old server restarts too.
+            vm.ServerPort = TestEnvironment.ServerPort + 2;
+            vm.ServerPort = TestEnvironment.ServerPort + 3;
+            Assert.True(await RunningApp.Until(() => Ping(http, TestEnvironment.ServerPort + 3) == TestEnvironment.ServerPort + 3));
         }
         finally
         {
