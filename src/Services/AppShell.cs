@@ -770,9 +770,8 @@ public sealed class AppShell
 
     private void HideOwnWindowsForCapture()
     {
-        // Each capture starts a fresh list. Anything still listed from an earlier capture that was
-        // never restored is forgotten here.
-        _hiddenForCapture.Clear();
+        // The list is not cleared here: windows still listed by an earlier capture whose overlay
+        // is open are already hidden, so they would not be listed again and never come back.
         // First, sweep RefDrop's own floating surfaces (MainWindow + satellites).
         HideSurface(_mainWindow);
         HideSurface(_settingsWindow);
