@@ -173,7 +173,9 @@ public sealed class ExtensionServer : IAsyncDisposable
                                       pureref_sent = result.PureRefSent, mode_used = result.ResolvedMode });
         });
 
-        app.RunAsync();
+        // StartAsync returns once Kestrel is bound, so a failed bind throws to the caller instead
+        // of faulting a task nobody observes. It is awaited off the calling (UI) thread.
+        Task.Run(() => app.StartAsync()).GetAwaiter().GetResult();
         _app = app;
         var note = ActualPort == _requestedPort ? "" : $" (requested {_requestedPort} was taken)";
         AppLog.Info("extserver: listening", $"127.0.0.1:{ActualPort}{note}");
