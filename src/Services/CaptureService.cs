@@ -311,9 +311,9 @@ public static class CaptureService
             // rendering noise between otherwise identical captures.
             const int threshold = 8;
 
-            // Scans top-down, and the first y that passes wins; y = 0 is never tried. The bound
-            // keeps y + 45, the last band row read, inside next.
-            for (int y = 1; y <= next.Height - OVERLAP_BAND; y++)
+            // Scans top-down from y = 0, and the first y that passes wins. The bound keeps y + 45,
+            // the last band row read, inside next.
+            for (int y = 0; y <= next.Height - OVERLAP_BAND; y++)
             {
                 long sumErr = 0;
                 long samples = 0;
