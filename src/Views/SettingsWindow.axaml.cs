@@ -314,10 +314,10 @@ public partial class SettingsWindow : Window
     {
         if (sender is not Button b || b.Tag is not string id) return;
 
-        // Only one button may be in the listening state; the previous one loses its "binding"
-        // class when another row is clicked.
+        // Only one button may be in the listening state; the previous one is cancelled, which
+        // puts back its binding text and drops its "binding" class, when another row is clicked.
         if (_capturingButton is not null && _capturingButton != b)
-            _capturingButton.Classes.Remove("binding");
+            CancelCapture();
 
         _capturingButton = b;
         _capturingActionId = id;
