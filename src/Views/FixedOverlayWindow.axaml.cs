@@ -75,6 +75,8 @@ namespace RefDrop.Views
             _backdrop.Source = CaptureService.ToAvaloniaBitmap(capture);
             _backdrop.Width = _vsW;
             _backdrop.Height = _vsH;
+            // The backdrop holds a full-screen native bitmap; it is released when the overlay closes.
+            Closed += (_, _) => (_backdrop.Source as IDisposable)?.Dispose();
 
             // Hint label
             _hintText.Text = $"{_rectW}×{_rectH} fixed · click to capture · Esc to cancel";

@@ -66,6 +66,8 @@ public partial class FreeformOverlayWindow : Window
         _backdrop!.Source = Services.CaptureService.ToAvaloniaBitmap(capture);
         _backdrop.Width = _vsW;
         _backdrop.Height = _vsH;
+        // The backdrop holds a full-screen native bitmap; it is released when the overlay closes.
+        Closed += (_, _) => (_backdrop?.Source as IDisposable)?.Dispose();
 
         Opened += (_, _) =>
         {

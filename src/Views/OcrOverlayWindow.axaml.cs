@@ -63,6 +63,8 @@ public partial class OcrOverlayWindow : Window
         _backdrop.Source = CaptureService.ToAvaloniaBitmap(capture);
         _backdrop.Width  = _vsW;
         _backdrop.Height = _vsH;
+        // The backdrop holds a full-screen native bitmap; it is released when the overlay closes.
+        Closed += (_, _) => (_backdrop.Source as IDisposable)?.Dispose();
 
         Opened += (_, _) =>
         {
