@@ -158,10 +158,13 @@ public sealed class AppShell
                 var info = await UpdateChecker.CheckAsync(AppVersion);
                 if (info is null) return;
                 // A leading v is ignored on both sides, so "v0.3.5" and "0.3.5" count as the same
-                // version. Only equality is checked, so any other version string, older or newer,
-                // goes on to notify or download.
-                if (string.Equals(info.Version.TrimStart('v', 'V'), AppVersion.TrimStart('v', 'V'),
-                                  StringComparison.OrdinalIgnoreCase)) return;
+                // version. Versions that parse are compared, so a release that is not newer goes
+                // no further; other strings stop here only when they are equal.
+                var latest = info.Version.TrimStart('v', 'V');
+                var running = AppVersion.TrimStart('v', 'V');
+                if (Version.TryParse(latest, out var latestVersion) && Version.TryParse(running, out var runningVersion)
+                        ? latestVersion <= runningVersion
+                        : string.Equals(latest, running, StringComparison.OrdinalIgnoreCase)) return;
 
                 if (string.Equals(mode, "notify", StringComparison.OrdinalIgnoreCase))
                 {
