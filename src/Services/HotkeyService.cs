@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using SharpHook;
 using SharpHook.Data;
 
@@ -54,8 +55,13 @@ public sealed class HotkeyService : IDisposable
         try
         {
             // SharpHook's TaskPoolGlobalHook.RunAsync() returns immediately.
-            // The hook runs until you call Dispose().
-            _hook.RunAsync();
+            // The hook runs until you call Dispose(). A hook that fails to run faults the task;
+            // that is logged and clears the flag, so a later Start tries again.
+            _hook.RunAsync().ContinueWith(t =>
+            {
+                _running = false;
+                Console.WriteLine($"[hotkey] hook FAILED: {t.Exception?.GetBaseException()}");
+            }, TaskContinuationOptions.OnlyOnFaulted);
             // The count covers only bindings registered before Start.
             Console.WriteLine($"[hotkey] hook started; {_bindings.Count} bindings registered");
         }
@@ -67,9 +73,8 @@ public sealed class HotkeyService : IDisposable
 
     public void Dispose()
     {
-        // After Dispose resets the flag, Start would call RunAsync again on the same disposed
-        // hook.
-        if (!_running) return;
+        // The constructor created the hook, so it is disposed whether or not Start ran. After
+        // Dispose resets the flag, Start would call RunAsync again on the same disposed hook.
         _running = false;
         _hook.Dispose();
     }
