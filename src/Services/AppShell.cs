@@ -419,9 +419,9 @@ public sealed class AppShell
     private async Task RestartExtensionServerAsync(int port)
     {
         var oldServer = _extServer;
-        // Clear the field before awaiting the dispose. Until the new server starts, the
-        // port-change handler and Quit see no server and will not dispose the old one a second
-        // time. The port is recorded first, so a change made during the wait restarts again.
+        // Clear the field before awaiting the dispose. Until the new server starts, a second
+        // restart and Quit see no server and will not dispose the old one a second time. The port
+        // is recorded first, so a change made during the wait restarts again.
         _extServerPort = port;
         _extServer = null;
         if (oldServer is not null)
