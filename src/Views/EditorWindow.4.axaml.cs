@@ -1,8 +1,0 @@
-using Avalonia.Controls;
-
-namespace RefDrop.Views
-{
-    public partial class EditorWindow : Window
-    {
-    }
-}
