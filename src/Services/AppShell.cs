@@ -43,7 +43,7 @@ public sealed class AppShell
         // Apply theme (light / dark / system) from settings, before any UI is shown.
         ApplyThemeFromSettings(Settings.Current.General.Theme);
         Settings.Changed += next => ApplyThemeFromSettings(next.General.Theme);
-        // Apply language (en / zh) from settings, before any UI is shown.
+        // Apply language (en / ko) from settings, before any UI is shown.
         LocalizationService.ApplyLanguage(Settings.Current.General.Language);
         Settings.Changed += next =>
         {
@@ -348,7 +348,7 @@ public sealed class AppShell
         _settingsWindow.Show();
     }
 
-    public void RereregisterHotkeys()
+    public void ReregisterHotkeys()
     {
         try
         {

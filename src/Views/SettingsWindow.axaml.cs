@@ -461,7 +461,7 @@ public partial class SettingsWindow : Window
     private void ApplyToHotkeyService()
     {
         if (Application.Current is App app && app.Shell is { } shell)
-            shell.RereregisterHotkeys();
+            shell.ReregisterHotkeys();
     }
 
     // ------------------------------------------------------------------
