@@ -377,7 +377,7 @@ internal static class ScrollHelper
     /// </summary>
     public static void WheelDown()
     {
-        for (int n = 0; n < 3; n++)
+        for (int n = 0; n < WHEEL_NOTCHES_PER_PAGE; n++)
         {
             // -120 is stored as its two's-complement uint. The system reads mouseData as signed,
             // so the negative delta scrolls down.

@@ -80,7 +80,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     [ObservableProperty] private int _serverPort = 39573;                        // local server port
 
-    public string Version { get; } = "v0.3.5";
+    public string Version { get; } = "v" + AppShell.AppVersion;
     public IReadOnlyList<string> ThemeOptions { get; } = new[] { "dark", "light", "system" };
     public IReadOnlyList<string> UpdateModeOptions { get; } = new[] { "auto", "notify", "off" };
 
