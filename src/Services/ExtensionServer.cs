@@ -140,7 +140,7 @@ public sealed class ExtensionServer : IAsyncDisposable
 
             // Cheap pre-check on the base64 string length before allocating the decoded byte[]:
             // ~4 base64 chars encode 3 bytes, so encoded.Length / 4 * 3 approximates the decoded size.
-            if ((long)payload.Data.Length / 4 * 3 > MaxIngestBytes)
+            if (payload.Data.Length / 4 * 3 > MaxIngestBytes)
                 return Results.BadRequest(new { ok = false, error = "image too large" });
 
             byte[] bytes;
@@ -268,8 +268,8 @@ public sealed class ExtensionServer : IAsyncDisposable
         [property: JsonPropertyName("name")] string Name,
         [property: JsonPropertyName("port")] int Port,
         [property: JsonPropertyName("version")] string Version,
-        [property: JsonPropertyName("pureref_running")] bool pureref_running,
-        [property: JsonPropertyName("save_folder")] string? save_folder);
+        [property: JsonPropertyName("pureref_running")] bool PureRefRunning,
+        [property: JsonPropertyName("save_folder")] string? SaveFolder);
     private sealed record HandshakeResponse([property: JsonPropertyName("token")] string Token);
     private sealed record IngestPayload(
         [property: JsonPropertyName("data")] string Data,
