@@ -468,7 +468,7 @@ public sealed class AppShell
 
         // Invoke blocks the server worker until routing finishes, so the saved path can go back in
         // the same HTTP response.
-        var result = Dispatcher.UIThread.Invoke<AppShell.RouteResult>(() =>
+        var result = Dispatcher.UIThread.Invoke<RouteResult>(() =>
         {
             try
             {
@@ -490,7 +490,7 @@ public sealed class AppShell
                 if (!OperatingSystem.IsWindowsVersionAtLeast(6, 1))
                 {
                     Toaster.Warning(LocalizationService.Get("Toast.Capture.UnsupportedOs.Title"), LocalizationService.Get("Toast.Capture.UnsupportedOs.Body"));
-                    return new AppShell.RouteResult(null, false);
+                    return new RouteResult(null, false);
                 }
                 return RouteOutput(args.PngBytes, output, new Rectangle(0, 0, w, h), "browser", meta);
             }
@@ -498,7 +498,7 @@ public sealed class AppShell
             {
                 Toaster.Error(LocalizationService.Get("Toast.Capture.Browser.Failed"), ex.Message);
                 AppLog.Warn("extension ingest failed", ex.Message);
-                return new AppShell.RouteResult(null, false);
+                return new RouteResult(null, false);
             }
         });
 
@@ -1028,11 +1028,10 @@ public sealed class AppShell
                 if (s.Outputs.PureRefAutoLaunch && !PureRefService.IsRunning() && PureRefService.TryLaunch())
                 {
                     // PureRef just spawned — wait for its window to appear before paste.
-                    var queued = pngBytes;
                     _ = Task.Run(async () =>
                     {
                         await Task.Delay(800).ConfigureAwait(false);
-                        Dispatcher.UIThread.Post(() => SendToPureRefOrFallback(queued, dims, announce: !quietSuccess));
+                        Dispatcher.UIThread.Post(() => SendToPureRefOrFallback(pngBytes, dims, announce: !quietSuccess));
                     });
                     // This flag means a send was queued, not that the paste succeeded. The result
                     // is reported later by a toast, not in the return value.
@@ -1040,9 +1039,7 @@ public sealed class AppShell
                 }
                 else
                 {
-                    var queued = pngBytes;
-                    var queuedDims = dims;
-                    _ = Task.Run(() => SendToPureRefOrFallback(queued, queuedDims, announce: !quietSuccess));
+                    _ = Task.Run(() => SendToPureRefOrFallback(pngBytes, dims, announce: !quietSuccess));
                     pureRefSent = true;
                 }
                 break;
@@ -1069,25 +1066,23 @@ public sealed class AppShell
 
                 if (pureRefRunning)
                 {
-                    var queued = pngBytes;
-                    var queuedSavedPath = savedPath;
                     _ = Task.Run(() =>
                     {
                         // The task is discarded, so a failed paste or clipboard copy is reported
                         // here rather than lost.
                         try
                         {
-                            var ok = OutputService.TryPasteToPureRef(queued);
+                            var ok = OutputService.TryPasteToPureRef(pngBytes);
                             // Quiet browser ingests skip both the success toast and the fallback
                             // below.
                             if (quietSuccess) return;
                             if (ok)
-                                Toaster.Success(LocalizationService.Get("Toast.Capture.SentToPureRefSaved.Title"), $"{dims} · {Path.GetFileName(queuedSavedPath)}");
+                                Toaster.Success(LocalizationService.Get("Toast.Capture.SentToPureRefSaved.Title"), $"{dims} · {Path.GetFileName(savedPath)}");
                             else
                             {
                                 if (s.Capture.AutoClipboard)
-                                    OutputService.CopyToClipboard(queued);
-                                Toaster.ShowCapture(queued, queuedSavedPath);
+                                    OutputService.CopyToClipboard(pngBytes);
+                                Toaster.ShowCapture(pngBytes, savedPath);
                             }
                         }
                         catch (Exception ex) { Toaster.Error(LocalizationService.Get("Toast.Floater.PureRef.Failed"), ex.Message); }
