@@ -37,13 +37,12 @@ public partial class PinWindow : Window
             var bmp = new Bitmap(ms);
             _img.Source = bmp;
 
-            var primary = Screens?.Primary;
-            if (primary is { } wa)
+            if (Screens?.Primary is { } primary)
             {
                 // Cap at 50% of the working area, which is in pixels; the image's size is in
                 // device-independent units, so the cap is divided by the screen's scaling.
-                var maxW = wa.WorkingArea.Width / 2 / wa.Scaling;
-                var maxH = wa.WorkingArea.Height / 2 / wa.Scaling;
+                var maxW = primary.WorkingArea.Width / 2 / primary.Scaling;
+                var maxH = primary.WorkingArea.Height / 2 / primary.Scaling;
                 // Only the dimension that is too large is set. Stretch="Uniform" keeps the aspect
                 // ratio inside the box that results.
                 if (bmp.PixelSize.Width > maxW) _img.Width = maxW;

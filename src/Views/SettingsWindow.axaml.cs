@@ -236,12 +236,12 @@ public partial class SettingsWindow : Window
         // Lines in the sidebar are hard-coded to match the AXAML in this
         // project. If you add a new section, give its TextBlock a Name and
         // wire it into this method so it tracks page visibility.
-        var gen = this.FindControl<TextBlock>("SectionGeneral");
-        var out_ = this.FindControl<TextBlock>("SectionOutput");
-        var mis = this.FindControl<TextBlock>("SectionMisc");
-        if (gen is not null) gen.IsVisible = general;
-        if (out_ is not null) out_.IsVisible = output;
-        if (mis is not null) mis.IsVisible = misc;
+        var generalHeader = this.FindControl<TextBlock>("SectionGeneral");
+        var outputHeader = this.FindControl<TextBlock>("SectionOutput");
+        var miscHeader = this.FindControl<TextBlock>("SectionMisc");
+        if (generalHeader is not null) generalHeader.IsVisible = general;
+        if (outputHeader is not null) outputHeader.IsVisible = output;
+        if (miscHeader is not null) miscHeader.IsVisible = misc;
     }
 
     /// <summary>Walks the logical tree under <paramref name="pane"/> yielding every Border whose Tag carries a search corpus.</summary>
